@@ -11,6 +11,8 @@ using System;
 using System.Diagnostics;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Core), AnimatedName.BuildInfo.Name, AnimatedName.BuildInfo.Version, AnimatedName.BuildInfo.Author, AnimatedName.BuildInfo.DownloadLink)]
+
 public class Core : MelonMod
 {
     /// <summary>

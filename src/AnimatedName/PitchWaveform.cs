@@ -35,9 +35,9 @@ internal static class PitchWaveform
 
             if (previous?.Length == characters.Length && character != previous[column])
             {
-                var last = WaveCharacters.All.IndexOf(previous[column]);
-                var current = WaveCharacters.All.IndexOf(character);
-                var steps = WaveCharacters.All.Length - 1f;
+                var last = WaveCharacters.Alphabet.IndexOf(previous[column]);
+                var current = WaveCharacters.Alphabet.IndexOf(character);
+                var steps = WaveCharacters.Alphabet.Length - 1f;
                 // A step up needs the level to pass the next boundary by 0.025, and a step down
                 // needs it to fall 0.025 below the current one; otherwise the old character is
                 // kept.

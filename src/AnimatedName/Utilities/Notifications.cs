@@ -6,8 +6,6 @@
 using BoneLib;
 using BoneLib.Notifications;
 using LabFusion.Network;
-using LabFusion.Representation;
-using LabFusion.Utilities;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
