@@ -85,7 +85,9 @@ internal static class TextChat
                     StopTyping();
                     ClearMessage();
                 }
-            });
+            },
+            "Text Chat Enabled",
+            true);
 
         AnimatedName.Utilities.MenuHelper.CreateBoolPref(
             page,
@@ -357,9 +359,9 @@ internal static class TextChat
 
     private static void ClearMessage()
     {
-        // This is read before Reset zeroes the timer, so "Message ended." appears only when a
-        // message was actually showing.
-        bool wasDisplayed = messageTimer > 0f;
+        // This is read before Reset empties the message, so "Message ended." appears only when a
+        // message was showing, including one whose timer Update has just run down.
+        bool wasDisplayed = currentMessage.Length > 0;
         Reset();
         if (Mod.IsEnabled && wasDisplayed)
             AnimatedName.Utilities.Notifications.Notify("Message ended.", "Text Chat", 2f);
