@@ -1,6 +1,7 @@
 using System.Reflection;
 using BoneLib.BoneMenu;
 using LabFusion.Player;
+using LabFusion.Preferences.Client;
 using MelonLoader;
 using UnityEngine;
 using Xunit;
@@ -11,56 +12,56 @@ using Xunit;
 namespace AnimatedName.Tests;
 
 /// <summary>
-/// Starts the mod once, as the loader does, from an empty UserData folder, and works it as the
-/// host does: frames, the local player's tag and the menu.
+/// Starts the mod once, as the loader does, from an empty UserData folder, with the local player
+/// joined, and works it as the host does: frames, the local player's tag and the menu.
 /// </summary>
 internal static class ModHost
 {
     private static MelonMod mod;
 
-    internal static MelonMod Start()
+    internal static void Start()
     {
         if (mod != null)
-            return mod;
-        var folder = Directory.CreateTempSubdirectory("animated-name-tests");
-        Directory.SetCurrentDirectory(folder.FullName);
+            return;
+        Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("animated-name-tests").FullName);
         Load();
         PlayerIDManager.LocalID = new PlayerID();
-        return mod;
     }
 
-    private static void Load()
+    internal static void Load()
     {
         var info = typeof(Core).Assembly.GetCustomAttribute<MelonInfoAttribute>();
         mod = (MelonMod)Activator.CreateInstance(info.SystemType, nonPublic: true);
         mod.OnInitializeMelon();
     }
 
-    /// <summary>
-    /// Unloads the mod and loads it again from what it saved, as a restart of the game does.
-    /// </summary>
-    internal static void Restart()
-    {
-        mod.OnDeinitializeMelon();
-        Load();
-    }
+    internal static void Unload() => mod.OnDeinitializeMelon();
 
-    internal static void Frames(int count, float[] voice = null)
+    /// <summary>
+    /// Runs frames of the given length, handing the microphone the given samples each frame.
+    /// </summary>
+    internal static void Frames(int count, float[] voice = null, float seconds = 1f / 60f)
     {
         for (var i = 0; i < count; i++)
         {
-            Time.unscaledDeltaTime = 1f / 60f;
-            Time.unscaledTime += 1f / 60f;
+            Time.unscaledDeltaTime = seconds;
+            Time.unscaledTime += seconds;
             LabFusion.Voice.VoiceInfo.VoiceManager.GetReceiver().ReceiveFrame(voice ?? Array.Empty<float>());
             mod.OnUpdate();
         }
     }
 
+    /// <summary>
+    /// One frame (1/60 s at 48 kHz) of a sine; 240 Hz fits four whole cycles, so frames join up.
+    /// </summary>
+    internal static float[] Tone(float frequency, float amplitude) =>
+        Enumerable.Range(0, 800).Select(i => amplitude * MathF.Sin(2 * MathF.PI * frequency * i / 48000)).ToArray();
+
     internal static string Tag => PlayerIDManager.LocalID.Metadata.Metadata.GetMetadata("Nickname");
 
     /// <summary>
-    /// The element whose name starts with the given text, on the mod's page or a page linked
-    /// from it by the given link names.
+    /// The first element of type T whose name starts with the given text, on the mod's page or
+    /// on a page reached from it through the given links.
     /// </summary>
     internal static T Element<T>(string name, params string[] pages) where T : Element
     {
@@ -71,4 +72,66 @@ internal static class ModHost
     }
 
     internal static void Press(string name, params string[] pages) => Element<Element>(name, pages).Press();
+
+    /// <summary>
+    /// What the saved preferences file holds for an entry, as the next start reads it.
+    /// </summary>
+    internal static T Saved<T>(string entry, T fallback) =>
+        MelonPreferences.CreateCategory("Animated Name").CreateEntry(entry, fallback).Value;
+
+    internal static string Output(Action action)
+    {
+        var previous = Console.Out;
+        var writer = new StringWriter();
+        Console.SetOut(writer);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(previous);
+        }
+        return writer.ToString();
+    }
+
+    /// <summary>
+    /// Puts the mod back as the tests find it: on, mode None, the default frames, no waveform,
+    /// chat on with no message, no scrolling text, the nickname "Player" and an empty clipboard.
+    /// </summary>
+    internal static void Reset()
+    {
+        Menu.AnswerDialog(false);
+        ClientSettings.Nickname.Value = "Player";
+        if (!Mod.IsEnabled)
+            Element<BoolElement>("Enabled").Set(true);
+        Element<BoolElement>("Enabled", "Text Chat").Set(true);
+        TextChat.Reset();
+        Mod.animationMode.Value = "None";
+        Mod.micModeEnabled.Value = false;
+        Mod.animationTimer.Value = 0.2f;
+        Mod.waveformEnabled.Value = false;
+        Mod.waveformType.Value = Mod.WaveformType.Scrolling;
+        Mod.waveformPosition.Value = Mod.WaveformPosition.Right;
+        Mod.waveformSmoothing.Value = 0.25f;
+        Mod.waveformLength.Value = 10;
+        TextChat.wrapLength.Value = 15;
+        Element<EnumElement>("Gradient", "Waveform").Set(WaveformGradient.Palette.Off);
+        Press("Clear Text", "Scrolling Text");
+        Mod.animationElements.Value = new[] { "Your", "Name", "Here" };
+        // Rebuilds the page, relabelling every button from the values above.
+        Element<IntElement>("Elements (CB)").Set(3);
+        GUIUtility.systemCopyBuffer = "";
+        Frames(1);
+    }
+}
+
+/// <summary>
+/// A test that works the shared mod and leaves it as it found it.
+/// </summary>
+public abstract class ModTest : IDisposable
+{
+    protected ModTest() => ModHost.Start();
+
+    public void Dispose() => ModHost.Reset();
 }
