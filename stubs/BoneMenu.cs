@@ -1,7 +1,7 @@
 /*
  * Stand-in for BoneLib's BoneMenu: the pages and elements the mod builds, and the open page and
  * dialog. The game draws these in VR; here the host stand-in lists them and works them as a person
- * would through Press, the typed Set methods, a string's Value and Submit, and AnswerDialog. Setting an
+ * would through Press, Set, a string's Value, and AnswerDialog. Setting an
  * element's Value from code never runs its callback.
  */
 using UnityEngine;
@@ -119,92 +119,72 @@ public sealed class FunctionElement : Element
     public override void Press() => callback.InvokeActionSafe();
 }
 
-public sealed class BoolElement : Element
+/// <summary>
+/// An element holding a value that a person sets, which runs its callback.
+/// </summary>
+public abstract class ValueElement<T> : Element
 {
-    private readonly Action<bool> callback;
+    private readonly Action<T> callback;
 
-    internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
+    internal ValueElement(string name, Color color, T value, Action<T> callback) : base(name, color)
     {
         Value = value;
         this.callback = callback;
     }
 
-    public bool Value { get; set; }
+    public T Value { get; set; }
+
+    public virtual void Set(T value)
+    {
+        Value = value;
+        callback.InvokeActionSafe(Value);
+    }
+}
+
+public sealed class BoolElement : ValueElement<bool>
+{
+    internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color, value, callback) { }
 
     public override void Press() => Set(!Value);
-
-    public void Set(bool value)
-    {
-        Value = value;
-        callback.InvokeActionSafe(value);
-    }
 }
 
-public sealed class IntElement : Element
+/// <summary>
+/// A number that steps by its increment and stays within its range.
+/// </summary>
+public abstract class NumberElement<T> : ValueElement<T> where T : struct, System.Numerics.INumber<T>
 {
-    private readonly Action<int> callback;
-
-    internal IntElement(string name, Color color, int value, int increment, int minValue, int maxValue, Action<int> callback) : base(name, color)
+    internal NumberElement(string name, Color color, T value, T increment, T minValue, T maxValue, Action<T> callback)
+        : base(name, color, value, callback)
     {
-        Value = value;
         Increment = increment;
         MinValue = minValue;
         MaxValue = maxValue;
-        this.callback = callback;
     }
 
-    public int Value { get; set; }
-    public int Increment { get; }
-    public int MinValue { get; }
-    public int MaxValue { get; }
+    public T Increment { get; }
+    public T MinValue { get; }
+    public T MaxValue { get; }
 
     public override void Press() => Set(Value + Increment);
 
-    public void Set(int value)
-    {
-        Value = Math.Clamp(value, MinValue, MaxValue);
-        callback.InvokeActionSafe(Value);
-    }
+    public override void Set(T value) => base.Set(T.Clamp(value, MinValue, MaxValue));
 }
 
-public sealed class FloatElement : Element
+public sealed class IntElement : NumberElement<int>
 {
-    private readonly Action<float> callback;
-
-    internal FloatElement(string name, Color color, float value, float increment, float minValue, float maxValue, Action<float> callback) : base(name, color)
-    {
-        Value = value;
-        Increment = increment;
-        MinValue = minValue;
-        MaxValue = maxValue;
-        this.callback = callback;
-    }
-
-    public float Value { get; set; }
-    public float Increment { get; }
-    public float MinValue { get; }
-    public float MaxValue { get; }
-
-    public override void Press() => Set(Value + Increment);
-
-    public void Set(float value)
-    {
-        Value = Math.Clamp(value, MinValue, MaxValue);
-        callback.InvokeActionSafe(Value);
-    }
+    internal IntElement(string name, Color color, int value, int increment, int minValue, int maxValue, Action<int> callback)
+        : base(name, color, value, increment, minValue, maxValue, callback) { }
 }
 
-public sealed class EnumElement : Element
+public sealed class FloatElement : NumberElement<float>
 {
-    private readonly Action<Enum> callback;
+    internal FloatElement(string name, Color color, float value, float increment, float minValue, float maxValue, Action<float> callback)
+        : base(name, color, value, increment, minValue, maxValue, callback) { }
+}
 
-    internal EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color)
-    {
-        Value = value;
-        this.callback = callback;
-    }
-
-    public Enum Value { get; set; }
+public sealed class EnumElement : ValueElement<Enum>
+{
+    internal EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color, value, callback) { }
 
     /// <summary>
     /// Moves to the next value of the enum, wrapping after the last.
@@ -214,30 +194,17 @@ public sealed class EnumElement : Element
         var values = Enum.GetValues(Value.GetType());
         Set((Enum)values.GetValue((Array.IndexOf(values, Value) + 1) % values.Length));
     }
-
-    public void Set(Enum value)
-    {
-        Value = value;
-        callback.InvokeActionSafe(value);
-    }
 }
 
-public sealed class StringElement : Element
+/// <summary>
+/// Typing changes Value alone; Set types the text and submits it.
+/// </summary>
+public sealed class StringElement : ValueElement<string>
 {
-    private readonly Action<string> callback;
-
-    internal StringElement(string name, Color color, string value, Action<string> callback) : base(name, color)
-    {
-        Value = value;
-        this.callback = callback;
-    }
-
-    public string Value { get; set; }
+    internal StringElement(string name, Color color, string value, Action<string> callback) : base(name, color, value, callback) { }
 
     /// <summary>
-    /// A press only focuses the field in the game; typing and submitting are separate.
+    /// A press only focuses the field in the game.
     /// </summary>
     public override void Press() { }
-
-    public void Submit() => callback.InvokeActionSafe(Value);
 }

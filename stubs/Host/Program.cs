@@ -139,8 +139,7 @@ void Set(Element element, string value)
             choice.Set((Enum)Enum.Parse(choice.Value.GetType(), value, ignoreCase: true));
             break;
         case StringElement text:
-            text.Value = value;
-            text.Submit();
+            text.Set(value);
             break;
         default:
             Console.WriteLine("error: that element takes no value; use press");

@@ -195,8 +195,7 @@ public class JobTests : ModTest
         Frames(22);
         Assert.Equal("typing..\nPlayer", Tag);
 
-        message.Value = "hello";
-        Assert.Contains("Message sent.", Output(message.Submit));
+        Assert.Contains("Message sent.", Output(() => message.Set("hello")));
         Frames(1);
         Assert.Equal("\"hello\"\nPlayer", Tag);
         // Five seconds plus 0.1 s for each of the five characters.
@@ -204,7 +203,7 @@ public class JobTests : ModTest
         Assert.Equal("\"hello\"\nPlayer", Tag);
         Assert.Contains("Message ended.", Output(() => Frames(10)));
         Assert.Equal("Player", Tag);
-        message.Submit();
+        message.Set("  ");
         Frames(1);
         Assert.Equal("Player", Tag);
     }
@@ -226,8 +225,7 @@ public class JobTests : ModTest
     public void NameGeneratorCopiesRainbowFramesThatPasteAnimates()
     {
         var name = Element<StringElement>("Name", "Name Generator (CB)");
-        name.Value = "ab";
-        name.Submit();
+        name.Set("ab");
         var copied = Output(() => Press("<color=#FF0000>S", "Name Generator (CB)"));
         Assert.Contains("Copied to clipboard!", copied);
         Assert.Equal("<color=#FF0000>a</color><color=#00FFFF>b</color>\n<color=#00FFFF>a</color><color=#FF0000>b</color>",

@@ -161,8 +161,7 @@ public class ModRuleTests : ModTest
     {
         Element<IntElement>("Wrap Length", "Text Chat").Set(5);
         var message = Element<StringElement>("Message");
-        message.Value = "  abcdefgh\r\nabcde ";
-        message.Submit();
+        message.Set("  abcdefgh\r\nabcde ");
         Frames(1);
         Assert.Equal("\"abcde\nfgh\nabcde\"\nPlayer", Tag);
     }
@@ -172,8 +171,7 @@ public class ModRuleTests : ModTest
     {
         var rainbow = "<color=#FF0000>S";
         var name = Element<StringElement>("Name", "Name Generator (CB)");
-        name.Value = "abc";
-        name.Submit();
+        name.Set("abc");
         Press("Direction", "Name Generator (CB)");
         Press(rainbow, "Name Generator (CB)");
         Assert.Equal("<color=#0000FF>a</color><color=#FF0000>b</color><color=#00FF00>c</color>",
@@ -189,8 +187,7 @@ public class ModRuleTests : ModTest
             "<color=#00FFFF>a</color>\n<color=#FF0000>b</color>"
         }, true), GUIUtility.systemCopyBuffer);
 
-        name.Value = "";
-        name.Submit();
+        name.Set("");
         Assert.DoesNotContain("Copied", Output(() => Press(rainbow, "Name Generator (CB)")));
     }
 
