@@ -43,7 +43,7 @@ while ((line = Console.ReadLine()) != null)
     {
         Run(parts[0], parts.Length > 1 ? line[(line.IndexOf(' ') + 1)..] : "", parts);
     }
-    catch (Exception exception) when (exception is FormatException or ArgumentException or IndexOutOfRangeException or IOException)
+    catch (Exception exception) when (exception is FormatException or ArgumentException or IndexOutOfRangeException or InvalidCastException or IOException)
     {
         Console.WriteLine($"error: {exception.Message}");
     }
