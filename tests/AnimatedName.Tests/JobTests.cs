@@ -16,7 +16,6 @@ namespace AnimatedName.Tests;
 public class JobTests : ModTest
 {
     private const string Blank = "\u00A0";
-    private static readonly float[] Loud = Enumerable.Repeat(1f, 800).ToArray();
 
     private static int VoiceHooks() => Harmony.GetPatchInfo(typeof(UnityVoiceReceiver)
         .GetMethod("SendToSources", BindingFlags.NonPublic | BindingFlags.Static))?.Postfixes.Count ?? 0;

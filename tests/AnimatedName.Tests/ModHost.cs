@@ -52,10 +52,16 @@ internal static class ModHost
     }
 
     /// <summary>
-    /// One frame (1/60 s at 48 kHz) of a sine; 240 Hz fits four whole cycles, so frames join up.
+    /// A sine at 48 kHz, by default one frame (1/60 s) long; 240 Hz fits four whole cycles in a
+    /// frame, so frames join up.
     /// </summary>
-    internal static float[] Tone(float frequency, float amplitude) =>
-        Enumerable.Range(0, 800).Select(i => amplitude * MathF.Sin(2 * MathF.PI * frequency * i / 48000)).ToArray();
+    internal static float[] Tone(float frequency, float amplitude, int count = 800) =>
+        Enumerable.Range(0, count).Select(i => amplitude * MathF.Sin(2 * MathF.PI * frequency * i / 48000)).ToArray();
+
+    /// <summary>
+    /// One frame of full-scale level.
+    /// </summary>
+    internal static readonly float[] Loud = Enumerable.Repeat(1f, 800).ToArray();
 
     internal static string Tag => PlayerIDManager.LocalID.Metadata.Metadata.GetMetadata("Nickname");
 

@@ -12,9 +12,6 @@ public class RuleTests
 {
     private const string B = "\u00A0";
 
-    private static float[] Sine(float frequency, int count) =>
-        Enumerable.Range(0, count).Select(i => 0.5f * MathF.Sin(2 * MathF.PI * frequency * i / 48000)).ToArray();
-
     [Fact]
     public void ScrollingTextWrapsThroughTheGapInBothDirections()
     {
@@ -43,7 +40,7 @@ public class RuleTests
     public void PitchSpectrumPutsASineInTheBandOfItsLogPosition()
     {
         var spectrum = new PitchSpectrum();
-        Assert.True(spectrum.Update(Sine(1000, 4096), 4096, 48000));
+        Assert.True(spectrum.Update(Tone(1000, 0.5f, 4096), 4096, 48000));
         var bands = spectrum.GetBands(10, 1f, false, 0f).Take(10).ToArray();
         var expected = (int)(Math.Log(1000 / 65.0) / Math.Log(4000 / 65.0) * 10);
         Assert.Equal(expected, Array.IndexOf(bands, bands.Max()));
@@ -53,15 +50,15 @@ public class RuleTests
     public void PitchSpectrumRejectsShortSlowNonFiniteAndSilentInput()
     {
         var spectrum = new PitchSpectrum();
-        Assert.False(spectrum.Update(Sine(1000, 100), 100, 48000));
-        Assert.False(spectrum.Update(Sine(1000, 4096), 4096, 1000));
+        Assert.False(spectrum.Update(Tone(1000, 0.5f, 100), 100, 48000));
+        Assert.False(spectrum.Update(Tone(1000, 0.5f, 4096), 4096, 1000));
 
         // Silence keeps the smoothed levels to decay; a non-finite sample drops them at once.
-        Assert.True(spectrum.Update(Sine(1000, 4096), 4096, 48000));
+        Assert.True(spectrum.Update(Tone(1000, 0.5f, 4096), 4096, 48000));
         spectrum.GetBands(10, 1f, false, 0f);
         Assert.False(spectrum.Update(new float[4096], 4096, 48000));
         Assert.Contains(spectrum.GetBands(10, 0f, false, 1f).Take(10), level => level > 0);
-        var broken = Sine(1000, 4096);
+        var broken = Tone(1000, 0.5f, 4096);
         broken[4000] = float.NaN;
         Assert.False(spectrum.Update(broken, 4096, 48000));
         Assert.All(spectrum.GetBands(10, 0f, false, 1f), level => Assert.Equal(0f, level));
@@ -132,7 +129,6 @@ public class RuleTests
 /// </summary>
 public class ModRuleTests : ModTest
 {
-    private static readonly float[] Loud = Enumerable.Repeat(1f, 800).ToArray();
 
     private static void Paste(string text)
     {
