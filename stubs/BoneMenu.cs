@@ -1,8 +1,8 @@
 /*
  * Stand-in for BoneLib's BoneMenu: the pages and elements the mod builds, and the open page and
  * dialog. The game draws these in VR; here the host stand-in lists them and works them as a person
- * would through Press, Set, a string's Value, and AnswerDialog. Setting an
- * element's Value from code never runs its callback.
+ * would through Press, Set, a string's Value, and AnswerDialog. Setting an element's Value from
+ * code never runs its callback.
  */
 using UnityEngine;
 
