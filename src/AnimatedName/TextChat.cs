@@ -274,7 +274,7 @@ internal static class TextChat
         {
             BeginTyping();
         }
-        else if (!typing && !HasMessage())
+        else if (typing)
         {
             StopTyping();
         }

@@ -193,12 +193,22 @@ public class JobTests : ModTest
         Assert.Equal("typing.\nPlayer", Tag);
         Frames(22);
         Assert.Equal("typing..\nPlayer", Tag);
+        // Erasing the field stops the indicator.
+        message.Value = "";
+        Frames(2);
+        Assert.Equal("Player", Tag);
 
         Assert.Contains("Message sent.", Output(() => message.Set("hello")));
         Frames(1);
         Assert.Equal("\"hello\"\nPlayer", Tag);
+        message.Value = "x";
+        Frames(2);
+        Assert.Equal("typing.\nPlayer", Tag);
+        message.Value = "";
+        Frames(2);
+        Assert.Equal("\"hello\"\nPlayer", Tag);
         // Five seconds plus 0.1 s for each of the five characters.
-        Frames(325);
+        Frames(321);
         Assert.Equal("\"hello\"\nPlayer", Tag);
         Assert.Contains("Message ended.", Output(() => Frames(10)));
         Assert.Equal("Player", Tag);

@@ -1,4 +1,6 @@
+using AnimatedName.Utilities;
 using BoneLib.BoneMenu;
+using MelonLoader;
 using UnityEngine;
 using Xunit;
 using static AnimatedName.Tests.ModHost;
@@ -210,6 +212,16 @@ public class ModRuleTests : ModTest
             Frames(1, Loud);
             Assert.Equal(tag, Tag);
         }
+    }
+
+    [Fact]
+    public void EnumPreferenceWithoutADefaultStartsAtTheFirstValue()
+    {
+        MelonPreferences_Entry<Mod.WaveformType> entry = null;
+        var element = Page.Root.CreatePage("Enum Test", Color.white, createLink: false)
+            .CreateEnumPref("Type", Color.white, ref entry, MelonPreferences.CreateCategory("Enum Test"));
+        Assert.Equal(Mod.WaveformType.Scrolling, entry.Value);
+        Assert.Equal(Mod.WaveformType.Scrolling, element.Value);
     }
 
     [Fact]

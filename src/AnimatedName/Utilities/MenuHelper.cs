@@ -142,7 +142,7 @@ public static class MenuHelper
     {
         prefName ??= name;
         if (!prefCategory.HasEntry(prefName))
-            value = prefCategory.CreateEntry(prefName, (T)prefDefaultValue);
+            value = prefCategory.CreateEntry(prefName, (T)(prefDefaultValue ?? default(T)));
 
         var prefValue = value;
         var element = page.CreateEnum(name, color, prefValue.Value, x =>
