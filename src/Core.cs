@@ -40,7 +40,7 @@ public class Core : MelonMod
 
         Mod.Initialize();
 
-        SavePrefences();
+        SavePreferences();
     }
 
     public override void OnDeinitializeMelon()
@@ -51,7 +51,7 @@ public class Core : MelonMod
 
     public override void OnUpdate() => Update.InvokeActionSafe();
 
-    internal static void SavePrefences() => PrefsCategory.SaveToFile(false);
+    internal static void SavePreferences() => PrefsCategory.SaveToFile(false);
 
     public static void Log(object message) => Instance.LoggerInstance.Msg(message?.ToString() ?? "null");
     public static void Log(object message, ConsoleColor color) => Instance.LoggerInstance.Msg(color, message?.ToString() ?? "null");

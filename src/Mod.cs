@@ -240,7 +240,7 @@ public class Mod
         enabledElement.Value = value;
         VoicePitch.SetCaptureEnabled(value);
         TextChat.Reset();
-        Core.SavePrefences();
+        Core.SavePreferences();
         // Enabling leaves counters in place; Update resets them anyway when it sees a mode change.
         if (value) return;
 
@@ -272,7 +272,7 @@ public class Mod
             int index = (System.Array.IndexOf(AnimationModes, animationMode.Value) + 1) % AnimationModes.Length;
             animationMode.Value = AnimationModes[index];
             modeSelector.ElementName = $"Animation Mode\n{animationMode.Value}";
-            Core.SavePrefences();
+            Core.SavePreferences();
         });
         BuildScrollingMenu(Page.CreatePage("Scrolling Text", Color.cyan));
         BuildWaveformMenu(Page.CreatePage("Waveform", Color.cyan));
@@ -297,7 +297,7 @@ public class Mod
                     // 1000.
                     for (int i = 0; i < animationElements.Value.Length && i < frames.Length; i++)
                         SetElement(i, frames[i]);
-                    Core.SavePrefences();
+                    Core.SavePreferences();
                 }
             });
         }
@@ -314,7 +314,7 @@ public class Mod
                 if (AnimatedName.Utilities.Clipboard.ContainsText())
                 {
                     SetElement(index, AnimatedName.Utilities.Clipboard.GetText());
-                    Core.SavePrefences();
+                    Core.SavePreferences();
                 }
             });
         }
@@ -363,7 +363,7 @@ public class Mod
             // Line endings are normalised so the scroller sees only "\n" breaks.
             scrollText.Value = AnimatedName.Utilities.Clipboard.GetText().ReplaceLineEndings("\n");
             scroller.Restart();
-            Core.SavePrefences();
+            Core.SavePreferences();
         });
         MenuHelper.CreateIntPref(page, "Scrolling Text Length", Color.white, ref scrollLength, 1, 5, 40, null, null, 0);
         MenuHelper.CreateFloatPref(page, "Speed (characters/s)", Color.white, ref scrollSpeed, 0.5f, 0.5f, 30f, null, "Scrolling Text Speed", 0f);
@@ -374,7 +374,7 @@ public class Mod
         {
             scrollText.Value = "";
             scroller.Restart();
-            Core.SavePrefences();
+            Core.SavePreferences();
         });
     }
 
@@ -405,7 +405,7 @@ public class Mod
             // start.
             customGradient.Value = text;
             customColors = colors;
-            Core.SavePrefences();
+            Core.SavePreferences();
             Notifications.Notify("Colors saved. Select Custom in Gradient to use them.", "Waveform Gradient", 2f);
         });
     }
