@@ -365,10 +365,10 @@ public class Mod
             scroller.Restart();
             Core.SavePreferences();
         });
-        MenuHelper.CreateIntPref(page, "Scrolling Text Length", Color.white, ref scrollLength, 1, 5, 40, null, null, 0);
-        MenuHelper.CreateFloatPref(page, "Speed (characters/s)", Color.white, ref scrollSpeed, 0.5f, 0.5f, 30f, null, "Scrolling Text Speed", 0f);
+        MenuHelper.CreateIntPref(page, "Scrolling Text Length", Color.white, ref scrollLength, 1, ScrollingText.MinLength, ScrollingText.MaxLength, null, null, 0);
+        MenuHelper.CreateFloatPref(page, "Speed (characters/s)", Color.white, ref scrollSpeed, 0.5f, ScrollingText.MinSpeed, ScrollingText.MaxSpeed, null, "Scrolling Text Speed", 0f);
         MenuHelper.CreateEnumPref(page, "Direction", Color.white, ref scrollDirection, null, "Scrolling Text Direction", null);
-        MenuHelper.CreateIntPref(page, "Loop Gap", Color.white, ref scrollGap, 1, 0, 40, null, "Scrolling Text Gap", 0);
+        MenuHelper.CreateIntPref(page, "Loop Gap", Color.white, ref scrollGap, 1, 0, ScrollingText.MaxLength, null, "Scrolling Text Gap", 0);
         page.CreateFunction("Restart", Color.white, scroller.Restart);
         page.CreateFunction("Clear Text", Color.white, () =>
         {
@@ -388,7 +388,7 @@ public class Mod
         MenuHelper.CreateFloatPref(page, "Waveform Speed", Color.white, ref waveformSpeed, 0.25f, 0.1f, 5f, null, null, 0f);
         MenuHelper.CreateFloatPref(page, "Waveform Multiplier", Color.white, ref waveformMultiplier, 0.25f, 0.5f, 5f, null, null, 0f);
         MenuHelper.CreateFloatPref(page, "Waveform Smoothing", Color.white, ref waveformSmoothing, 0.1f, 0f, 1f, null, null, 0f);
-        MenuHelper.CreateIntPref(page, "Waveform Length", Color.white, ref waveformLength, 1, 5, 30, null, null, 0);
+        MenuHelper.CreateIntPref(page, "Waveform Length", Color.white, ref waveformLength, 1, 5, Waveform.MaxLength, null, null, 0);
         MenuHelper.CreateBoolPref(page, "Adaptive Range", Color.white, ref waveformAdaptiveRange, v => Waveform.Reset(), "Waveform Adaptive Range", false);
         MenuHelper.CreateFloatPref(page, "Range Window (s)", Color.white, ref waveformRangeWindow, 0.25f, 0.25f, 8f, null, "Waveform Range Window Seconds", 0f);
         MenuHelper.CreateBoolPref(page, "Slow Pitch Release", Color.white, ref pitchSlowRelease, null, "Pitch Slow Release", false);

@@ -29,7 +29,7 @@ internal static class VoicePitch
     /// 8192.
     /// </summary>
     private static readonly float[] Ring = new float[8192];
-    private static readonly float[] Analysis = new float[4096];
+    private static readonly float[] Analysis = new float[PitchSpectrum.MaxSamples];
     private static readonly PitchSpectrum Spectrum = new PitchSpectrum();
     /// <summary>
     /// revision rises on every Capture call and analysedRevision records the last one Update
