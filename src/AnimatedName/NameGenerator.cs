@@ -23,28 +23,28 @@ internal class NameGenerator
 
     internal static void Initialize(BoneLib.BoneMenu.Page page)
     {
-var animatedNamePage = page.CreatePage("Name Generator (CB)", UnityEngine.Color.white, 0, true);
+        var animatedNamePage = page.CreatePage("Name Generator (CB)", UnityEngine.Color.white, 0, true);
         // The variable is declared before it is assigned so that the callback lambda can refer to
         // its own element.
         BoneLib.BoneMenu.StringElement nameElement = null!;
-        nameElement = animatedNamePage.CreateString("Name", UnityEngine.Color.white, string.Empty, new Action<string>(x =>
-         {
-             name = x;
-             nameElement.Value = x;
-         }));
+        nameElement = animatedNamePage.CreateString("Name", UnityEngine.Color.white, string.Empty, x =>
+        {
+            name = x;
+            nameElement.Value = x;
+        });
 
         animatedNamePage.CreateFunction("Paste Name (CB)", UnityEngine.Color.white, () =>
         {
-             if (AnimatedName.Utilities.Clipboard.ContainsText())
-             {
-                 // Line endings are normalized so that later checks find multi-line names by
-                 // looking for "\n" alone.
-                 name = AnimatedName.Utilities.Clipboard.GetText().ReplaceLineEndings("\n");
-                 nameElement.Value = name;
-             }
-         });
+            if (AnimatedName.Utilities.Clipboard.ContainsText())
+            {
+                // Line endings are normalized so that later checks find multi-line names by
+                // looking for "\n" alone.
+                name = AnimatedName.Utilities.Clipboard.GetText().ReplaceLineEndings("\n");
+                nameElement.Value = name;
+            }
+        });
 
-        animatedNamePage.CreateEnum("Direction", UnityEngine.Color.white, direction, new Action<Enum>(x => direction = (Direction)x));
+        animatedNamePage.CreateEnum("Direction", UnityEngine.Color.white, direction, x => direction = (Direction)x);
         animatedNamePage.CreateFunction("<color=#FF0000>S<color=#FF5A00>c<color=#FFB400>r<color=#EFFF00>o<color=#95FF00>l<color=#3BFF00>l<color=#00FF1E>i<color=#00FF78>n<color=#00FFD2>g <color=#0077FF>R<color=#001DFF>a<color=#3C00FF>i<color=#9500FF>n<color=#F000FF>b<color=#FF00B3>o<color=#FF0059>w</color>",
                                         UnityEngine.Color.white, () =>
         {
@@ -55,7 +55,7 @@ var animatedNamePage = page.CreatePage("Name Generator (CB)", UnityEngine.Color.
             AnimatedName.Utilities.Clipboard.SetText(global::Mod.CopyFrames(
                 frames, name.ReplaceLineEndings("\n").Contains('\n')));
             AnimatedName.Utilities.Notifications.Notify(AnimatedName.Utilities.Notifications.Copied);
-         });
+        });
     }
 
     private static string[] GenerateScrollingName()
@@ -64,11 +64,11 @@ var animatedNamePage = page.CreatePage("Name Generator (CB)", UnityEngine.Color.
         // single color.
         var enumerator = System.Globalization.StringInfo.GetTextElementEnumerator((name ?? "").ReplaceLineEndings("\n"));
 
-        var charsBuilder = new List<string>();
+        var textElements = new List<string>();
         while (enumerator.MoveNext())
-            charsBuilder.Add(enumerator.GetTextElement());
+            textElements.Add(enumerator.GetTextElement());
 
-        var length = charsBuilder.Count(cell => cell != "\n");
+        var length = textElements.Count(cell => cell != "\n");
         var rainbowCharPrefixes = new string[length];
         for (var i = 0; i < length; i++)
         {
@@ -87,7 +87,7 @@ var animatedNamePage = page.CreatePage("Name Generator (CB)", UnityEngine.Color.
             // With a positive offset, element k in frame f gets color (k+f) mod length, so each
             // color moves one element to the left per frame.
             var rainbowOffset = direction == Direction.RightToLeft ? frameId : -frameId;
-            foreach (var chr in charsBuilder)
+            foreach (var chr in textElements)
             {
                 if (chr == "\n")
                 {
