@@ -96,11 +96,10 @@ internal static class MicVolume
 
         AnimatedName.VoicePitch.Update();
 
-        var smoothness = Mod.smoothness.Value;
         // Capping at 0.99 keeps alpha above 0, so the level always moves. Raising to deltaTime*60
         // keeps decay per second frame-rate independent: with 0.9, alpha is 0.1 at 60 fps and 0.19
         // at 30 fps.
-        float clampedS = Mathf.Min(Mathf.Clamp01(smoothness), 0.99f);
+        float clampedS = Mathf.Min(Mathf.Clamp01(Mod.smoothness.Value), 0.99f);
         float alpha = 1f - Mathf.Pow(clampedS, Time.unscaledDeltaTime * 60f);
         smoothed = Mathf.Lerp(smoothed, micVol, alpha);
 

@@ -72,7 +72,7 @@ public static class MenuHelper
         var prefValue = value;
         // Increment, minimum and maximum go straight to the element; this code does not clamp the
         // stored value to them.
-        var element = page.CreateInt(name, color, prefValue.Value, increment, minValue, maxValue,
+        return page.CreateInt(name, color, prefValue.Value, increment, minValue, maxValue,
             x =>
             {
                 prefValue.Value = x;
@@ -80,7 +80,6 @@ public static class MenuHelper
                 prefCategory.SaveToFile(false);
                 callback?.InvokeActionSafe(x);
             });
-        return element;
     }
 
     public static FloatElement CreateFloatPref(this Page page, string name, Color color,
@@ -98,14 +97,13 @@ public static class MenuHelper
             value = prefCategory.CreateEntry(prefName, prefDefaultValue);
 
         var prefValue = value;
-        var element = page.CreateFloat(name, color, prefValue.Value, increment, minValue, maxValue,
+        return page.CreateFloat(name, color, prefValue.Value, increment, minValue, maxValue,
             x =>
             {
                 prefValue.Value = x;
                 prefCategory.SaveToFile(false);
                 callback?.InvokeActionSafe(x);
             });
-        return element;
     }
 
     public static BoolElement CreateBoolPref(this Page page, string name, Color color,
@@ -120,13 +118,12 @@ public static class MenuHelper
             value = prefCategory.CreateEntry(prefName, prefDefaultValue);
 
         var prefValue = value;
-        var element = page.CreateBool(name, color, prefValue.Value, x =>
+        return page.CreateBool(name, color, prefValue.Value, x =>
         {
             prefValue.Value = x;
             prefCategory.SaveToFile(false);
             callback?.InvokeActionSafe(x);
         });
-        return element;
     }
 
     /// <summary>
@@ -145,13 +142,12 @@ public static class MenuHelper
             value = prefCategory.CreateEntry(prefName, (T)(prefDefaultValue ?? default(T)));
 
         var prefValue = value;
-        var element = page.CreateEnum(name, color, prefValue.Value, x =>
+        return page.CreateEnum(name, color, prefValue.Value, x =>
         {
             prefValue.Value = (T)x;
             prefCategory.SaveToFile(false);
             callback?.InvokeActionSafe(x);
         });
-        return element;
     }
 
     public static StringElement CreateStringPref(this Page page, string name, Color color,
