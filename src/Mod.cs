@@ -12,7 +12,6 @@ using AnimatedName.Utilities;
 using BoneLib.BoneMenu;
 using MelonLoader;
 using UnityEngine;
-using LabFusion.Network;
 using LabFusion.SDK.Metadata;
 using LabFusion.Player;
 using LabFusion.Preferences.Client;

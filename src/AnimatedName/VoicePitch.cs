@@ -8,11 +8,9 @@
  */
 using System;
 using System.Reflection;
-using BoneLib.BoneMenu;
 using HarmonyLib;
 using LabFusion.Voice;
 using LabFusion.Voice.Unity;
-using MelonLoader;
 using UnityEngine;
 
 namespace AnimatedName;

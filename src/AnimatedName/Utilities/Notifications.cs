@@ -3,11 +3,7 @@
  * Notifier.Send. The title is always shown on the popup, and it is "Animated Name" when the caller
  * gives none. The stored Copied and NotInServer notices are meant for Notify(Notification).
  */
-using BoneLib;
 using BoneLib.Notifications;
-using LabFusion.Network;
-using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace AnimatedName.Utilities;
 
