@@ -60,16 +60,16 @@ internal static class Waveform
         var characters = new char[totalLength];
         for (var i = 0; i < totalLength; i++)
         {
-            var sample = samples.Length - totalLength + i;
+            var sampleIndex = samples.Length - totalLength + i;
             // Columns older than the recorded history stay blank. With 10 columns and 3 recorded
             // samples, only the last 3 columns are drawn.
-            if (sample < samples.Length - recordedSamples)
+            if (sampleIndex < samples.Length - recordedSamples)
             {
                 characters[i] = ' ';
                 continue;
             }
 
-            characters[i] = AnimatedName.WaveCharacters.FromLevel((samples[sample] - low) / range * multiplier);
+            characters[i] = AnimatedName.WaveCharacters.FromLevel((samples[sampleIndex] - low) / range * multiplier);
         }
 
         return new string(characters);

@@ -102,8 +102,8 @@ internal sealed class ScrollingText
                 continue;
             for (var column = 0; column < length; column++)
             {
-                var source = (offset + column) % cycle;
-                output.Append(source < characters.Length ? characters[source] : Space);
+                var sourceColumn = (offset + column) % cycle;
+                output.Append(sourceColumn < characters.Length ? characters[sourceColumn] : Space);
             }
         }
 
