@@ -99,8 +99,8 @@ internal static class MicVolume
         // Capping at 0.99 keeps alpha above 0, so the level always moves. Raising to deltaTime*60
         // keeps decay per second frame-rate independent: with 0.9, alpha is 0.1 at 60 fps and 0.19
         // at 30 fps.
-        float clampedS = Mathf.Min(Mathf.Clamp01(Mod.smoothness.Value), 0.99f);
-        float alpha = 1f - Mathf.Pow(clampedS, Time.unscaledDeltaTime * 60f);
+        float clampedSmoothness = Mathf.Min(Mathf.Clamp01(Mod.smoothness.Value), 0.99f);
+        float alpha = 1f - Mathf.Pow(clampedSmoothness, Time.unscaledDeltaTime * 60f);
         smoothed = Mathf.Lerp(smoothed, micVol, alpha);
 
         var (min, max) = levelWindow.Push(smoothed, Time.unscaledTime, Mathf.Clamp(Mod.nameRangeWindow.Value, 0.1f, 2f));
